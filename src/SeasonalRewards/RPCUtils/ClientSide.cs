@@ -1,0 +1,41 @@
+using System.Linq;
+using HarmonyLib;
+
+namespace SeasonalRewards.RPCUtils;
+
+[HarmonyPatch]
+public class ClientSide
+{
+    /// <summary>
+    /// Package layout: a bool grant flag, then the prefab names separated by commas. Each name adds
+    /// one item at quality 1.
+    /// </summary>
+    public static void RPC_EventSeasonStuffs(long sender , ZPackage pkg)
+    {
+        SeasonalRewardsPlugin.SRewardLogger.LogDebug($"CLIENT RPC_REQUESTSEASONAL INVOKED");
+        var giveReward = pkg.ReadBool();
+        var reward = pkg.ReadString();
+        if (giveReward)
+        {
+            SeasonalRewardsPlugin.SRewardLogger.LogDebug($"ABOUT TO GIVE ITEM");
+            var inventory = Player.m_localPlayer.m_inventory;
+
+            // An empty list, or any string of one character, adds nothing.
+            if (reward.Length > 1)
+            {
+                var rewards = reward.Split(',').ToList();
+                var count = 0;
+                foreach (var reward1 in rewards)
+                {
+                    inventory.AddItem(reward1 , 1 , 1 , 0 , 0L , "");
+                    Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft , $"You have a {reward1} in your inventory from a previous season reward!");
+                    count++;
+                }
+            }
+        }
+    }
+
+    public static void RPC_RequestSeasonalStuffs(long sender , ZPackage pkg)
+    {
+    }
+}
