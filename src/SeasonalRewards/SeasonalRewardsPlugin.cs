@@ -74,7 +74,8 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
         RewardConfigData.ValueChanged += OnValChangedUpdate;
         var assembly = Assembly.GetExecutingAssembly();
         _harmony.PatchAll(assembly);
-        SetupWatcher();
+        SetupWatcher(YamlFileName , SeasonalRewards.RPCUtils.ServerSide.ReadYamlConfigFile);
+        SetupWatcher(_configFileName , ReadConfigValues);
     }
 
 
@@ -84,15 +85,15 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
     }
 
 
-    private void SetupWatcher()
+    private void SetupWatcher(string fileName , FileSystemEventHandler handler)
     {
-        FileSystemWatcher watcher = new(BepInEx.Paths.ConfigPath , YamlFileName);
-        watcher.Changed += SeasonalRewards.RPCUtils.ServerSide.ReadYamlConfigFile;
-        watcher.Created += SeasonalRewards.RPCUtils.ServerSide.ReadYamlConfigFile;
-        watcher.Renamed += SeasonalRewards.RPCUtils.ServerSide.ReadYamlConfigFile;
+        FileSystemWatcher watcher = new(BepInEx.Paths.ConfigPath , fileName);
+        watcher.Changed += handler;
+        watcher.Created += handler;
+        watcher.Renamed += handler.Invoke;
         watcher.IncludeSubdirectories = true;
-        // Watcher events are marshalled onto the BepInEx main thread, because the handler replaces
-        // the shared RewardConfigs dictionary.
+        // Watcher events are marshalled onto the BepInEx main thread, because the handlers replace
+        // the shared RewardConfigs dictionary and the config values.
         watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
         watcher.EnableRaisingEvents = true;
     }
@@ -114,6 +115,7 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
 
     /// <summary>
     /// Rebuilds RewardConfigs from the synced text. If the result is null, the list becomes empty.
+    /// An entry without prefabs or received gets "" and false.
     /// If parsing fails, the previous dictionary stays in place and the error is only logged.
     /// </summary>
     private static void OnValChangedUpdate()
@@ -125,11 +127,12 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
         try
         {
             RewardConfigs = new SortedDictionary<string, RewardConfig>(deserializer.Deserialize<Dictionary<string , RewardConfig>>(RewardConfigData.Value) ?? new Dictionary<string , RewardConfig>());
-            foreach (var received in RewardConfigs.Values)
+            foreach (var name in RewardConfigs.Keys.ToList())
             {
-                var reward = received;
+                var reward = RewardConfigs[name];
                 reward.Prefabs ??= String.Empty;
                 reward.Received ??= false;
+                RewardConfigs[name] = reward;
             }
         }
         catch (Exception err)

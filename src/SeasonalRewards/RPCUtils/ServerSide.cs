@@ -60,6 +60,11 @@ public class ServerSide
                     }
                 }
             }
+            else
+            {
+                package.Write(false);
+                package.Write("");
+            }
             SeasonalRewardsPlugin.SRewardLogger.LogDebug($"SERVERSIDE PEER NOT NULL INVOKE");
             ZRoutedRpc.instance.InvokeRoutedRPC(sender , nameof(RPC_EventSeasonStuffs) , package);
             return;
