@@ -62,9 +62,6 @@ public class ConfigFile
         else if (saveOnInit) Save();
     }
 
-    /// <summary>
-    /// Returns the entry of that section and key, set to the file's value where it has one.
-    /// </summary>
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)
     {
         ConfigDefinition definition = new(section, key);

@@ -47,7 +47,7 @@ while (running)
     {
         if (znet.m_peers.Count == 0)
         {
-            Console.WriteLine("Disconnected from the server");
+            Console.WriteLine("Disconnected");
             break;
         }
         if (Game.instance == null && ZRoutedRpc.instance.GetServerPeerID() != 0)

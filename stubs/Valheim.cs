@@ -118,8 +118,6 @@ public class ZRpc
         }
         return _socket.IsConnected();
     }
-
-    public void Close() => _socket.Close();
 }
 
 public class ZNetPeer
@@ -179,7 +177,7 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Remove(peer);
         ZRoutedRpc.instance.RemovePeer(peer);
-        peer.m_rpc.Close();
+        ((ZSocket)peer.m_rpc.GetSocket()).Close();
     }
 
     public void Shutdown() => m_peers.ToList().ForEach(Disconnect);

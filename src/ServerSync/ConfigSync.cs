@@ -63,7 +63,7 @@ internal class ConfigSync
     internal bool IsCompatible(string[]? peer, string host)
     {
         if (peer != null && new Version(peer[0]) >= new Version(MinimumRequiredVersion ?? "0.0") && new Version(peer[1]) <= new Version(CurrentVersion ?? "0.0")) return true;
-        Log.LogError($"{DisplayName}: peer {host} has version {peer?[0] ?? "none"}, minimum {peer?[1]}; this side {CurrentVersion}, minimum {MinimumRequiredVersion}");
+        Log.LogError($"{DisplayName}: peer {host} has version {peer?[0] ?? "none"}, minimum {peer?[1] ?? "none"}; this side {CurrentVersion}, minimum {MinimumRequiredVersion}");
         return false;
     }
 

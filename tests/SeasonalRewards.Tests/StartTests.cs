@@ -40,7 +40,11 @@ public class StartTests
             return Output;
         }
 
-        public void Dispose() => Process.Kill();
+        public void Dispose()
+        {
+            Process.Kill();
+            Directory.Delete(Folder, true);
+        }
     }
 
     [Fact]
@@ -67,7 +71,7 @@ public class StartTests
         Assert.Equal(3, File.ReadAllText(yaml).Split("received: true").Length);
 
         using Instance without = new($"client {address} mallory", false);
-        without.Process.WaitForExit();
+        without.Process.WaitForExit(60000);
         server.WaitFor("peer mallory has version none");
     }
 }
