@@ -32,8 +32,9 @@ public class ZPackage
 
     public void Write(ZPackage pkg)
     {
-        _writer.Write(pkg.GetArray().Length);
-        _writer.Write(pkg.GetArray());
+        byte[] data = pkg.GetArray();
+        _writer.Write(data.Length);
+        _writer.Write(data);
     }
 
     public bool ReadBool() => _reader.ReadBoolean();
@@ -76,8 +77,9 @@ public class ZSocket : ISocket
 
     public void Send(ZPackage pkg)
     {
-        _writer.Write(pkg.GetArray().Length);
-        _writer.Write(pkg.GetArray());
+        byte[] data = pkg.GetArray();
+        _writer.Write(data.Length);
+        _writer.Write(data);
     }
 
     public ZPackage? Recv() => _client.Available > 0 ? new(_reader.ReadBytes(_reader.ReadInt32())) : null;
