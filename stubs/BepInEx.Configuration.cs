@@ -55,11 +55,10 @@ public class ConfigFile
     private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new();
     private readonly Dictionary<ConfigDefinition, string> _fileValues = new();
 
-    public ConfigFile(string configPath, bool saveOnInit)
+    public ConfigFile(string configPath)
     {
         _path = configPath;
         if (File.Exists(configPath)) Reload();
-        else if (saveOnInit) Save();
     }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)

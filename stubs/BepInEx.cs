@@ -20,7 +20,7 @@ public abstract class BaseUnityPlugin : MonoBehaviour
 {
     protected BaseUnityPlugin()
     {
-        Config = new(Path.Combine(Paths.ConfigPath, GetType().GetCustomAttribute<BepInPlugin>()!.GUID + ".cfg"), true);
+        Config = new(Path.Combine(Paths.ConfigPath, GetType().GetCustomAttribute<BepInPlugin>()!.GUID + ".cfg"));
     }
 
     public ConfigFile Config { get; }

@@ -36,7 +36,7 @@ public class PluginTests
 
     private static (ConfigSync, ConfigFile, CustomSyncedValue<string>) Side(bool locked, int value)
     {
-        ConfigFile file = new(Path.GetTempFileName(), false);
+        ConfigFile file = new(Path.GetTempFileName());
         ConfigSync sync = new("test") { CurrentVersion = "1.0.0", MinimumRequiredVersion = "1.0.0" };
         sync.AddLockingConfigEntry(file.Bind("", "Lock", locked));
         sync.AddConfigEntry(file.Bind("", "Synced", value));

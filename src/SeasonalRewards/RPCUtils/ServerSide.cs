@@ -54,9 +54,12 @@ public class ServerSide
                         // the new text to clients.
                         File.WriteAllText(SeasonalRewardsPlugin.RewardConfigPath , yaml);
                     }
-                    catch
+                    catch (Exception err)
                     {
-                        // ignored
+                        SeasonalRewardsPlugin.SRewardLogger.LogError(err);
+                        package = new();
+                        package.Write(false);
+                        package.Write("");
                     }
                 }
             }
@@ -93,7 +96,7 @@ public class ServerSide
         try
         {
             SeasonalRewardsPlugin.SRewardLogger.LogDebug($"ReadYamlConfigFile called");
-            StreamReader reader = File.OpenText(SeasonalRewardsPlugin.RewardConfigPath);
+            using StreamReader reader = File.OpenText(SeasonalRewardsPlugin.RewardConfigPath);
             var deserializer = new DeserializerBuilder()
                                .WithNamingConvention(CamelCaseNamingConvention.Instance)
                                .Build();
