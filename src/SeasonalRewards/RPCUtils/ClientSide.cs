@@ -24,12 +24,10 @@ public class ClientSide
             if (reward.Length > 1)
             {
                 var rewards = reward.Split(',').ToList();
-                var count = 0;
-                foreach (var reward1 in rewards)
+                foreach (var prefab in rewards)
                 {
-                    inventory.AddItem(reward1 , 1 , 1 , 0 , 0L , "");
-                    Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft , $"You have a {reward1} in your inventory from a previous season reward!");
-                    count++;
+                    inventory.AddItem(prefab , 1 , 1 , 0 , 0L , "");
+                    Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft , $"You have a {prefab} in your inventory from a previous season reward!");
                 }
             }
         }
