@@ -65,15 +65,14 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
 
         // Creates an empty list so the watcher and later reads have a file to open. Dispose closes
         // the stream that File.Create leaves open.
-        if (!File.Exists(BepInEx.Paths.ConfigPath + Path.DirectorySeparatorChar + YamlFileName))
+        if (!File.Exists(RewardConfigPath))
         {
-            File.Create(BepInEx.Paths.ConfigPath + Path.DirectorySeparatorChar + YamlFileName).Dispose();
+            File.Create(RewardConfigPath).Dispose();
         }
 
         // Subscribed before the watcher is set up, so every value that arrives later is parsed.
         RewardConfigData.ValueChanged += OnValChangedUpdate;
-        var assembly = Assembly.GetExecutingAssembly();
-        _harmony.PatchAll(assembly);
+        _harmony.PatchAll(Assembly.GetExecutingAssembly());
         SetupWatcher(YamlFileName , SeasonalRewards.RPCUtils.ServerSide.ReadYamlConfigFile);
         SetupWatcher(_configFileName , ReadConfigValues);
     }
