@@ -209,7 +209,7 @@ public class SeasonalRewardsPlugin : BaseUnityPlugin
     [HarmonyPatch(typeof(Player) , nameof(Player.OnSpawned))]
     private static class GameRequestRespawnPatch
     {
-        private static void Postfix(Game __instance)
+        private static void Postfix(Player __instance)
         {
             if (ZRoutedRpc.instance == null) return;
             SRewardLogger.LogDebug($"Invoking RPC");
